@@ -16,7 +16,7 @@ namespace TestApi
 
             ElnoZa.WelderixClient c = new ElnoZa.WelderixClient();
             String localFilePath = args[3];
-            String[] fileParts = localFilePath.Split('\\');
+            String[] fileParts = localFilePath.Split('\\', '/');
             String fileName = fileParts[fileParts.Length - 1];
 
             if (c.Authenticate(args[0], args[1]))
