@@ -101,7 +101,7 @@ namespace ElnoZa.Tests
 
             List<ShareDetails> details = Details(c, e.ShareId);
             Assert.Equal(new[] { "a.txt", "b c.txt" }, details.Select(d => d.FileName));
-            Assert.All(details, d => { Assert.Equal("a comment", d.Comment); Assert.Equal("5", d.DownloadLimit); Assert.False(d.Finished); });
+            Assert.All(details, d => { Assert.Equal("a comment", d.Comment); Assert.Equal("5", d.DownloadLimit); Assert.NotEmpty(d.ExpireTime); Assert.False(d.Finished); });
         }
 
         [Fact]
