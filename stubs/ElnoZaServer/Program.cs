@@ -75,14 +75,15 @@ async Task<object[]> Handle(HttpRequest request)
                 return Error("400", "No documents to share");
             }
             int? days = (int?)complete.Element("expiredays");
+            DateTime now = DateTime.UtcNow;
             Share share = new Share
             {
                 Documents = docs,
                 Comment = (string)complete.Element("comment") ?? "",
                 Password = (string)complete.Element("pw"),
                 DownloadLimit = (int?)complete.Element("downloadlimit"),
-                ShareTime = DateTime.UtcNow,
-                ExpireTime = days == null ? null : DateTime.UtcNow.AddDays(days.Value)
+                ShareTime = now,
+                ExpireTime = days == null ? null : now.AddDays(days.Value)
             };
             string shareId = Guid.NewGuid().ToString("N");
             shares[shareId] = share;
