@@ -7,9 +7,15 @@ namespace ElnoZa.Tests
     // Starts the ElnoZa stand-in (stubs/ElnoZaServer) on localhost:3152 once for the tests, and stops it after them.
     public sealed class StandIn : IDisposable
     {
-        readonly Process server;
+        Process server;
 
         public StandIn()
+        {
+            Run();
+        }
+
+        // Starts the stand-in afresh: it knows no session from before.
+        public void Run()
         {
             server = Start("ElnoZaServer.dll");
             ManualResetEventSlim listening = new ManualResetEventSlim();

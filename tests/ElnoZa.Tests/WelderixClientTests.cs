@@ -11,9 +11,11 @@ namespace ElnoZa.Tests
         const string Password = "demo-password";
 
         readonly string file = Path.GetTempFileName();
+        readonly StandIn standIn;
 
-        public WelderixClientTests()
+        public WelderixClientTests(StandIn standIn)
         {
+            this.standIn = standIn;
             File.WriteAllText(file, "twelve bytes");
         }
 
@@ -65,6 +67,7 @@ namespace ElnoZa.Tests
             WelderixClient c = SignedIn();
             WelderixShareEvent e = Shared(c, "a.txt");
             Assert.Equal("12", Details(c, e.ShareId).Single().FileSize);
+            Assert.False(c.ShareUpload("folder", file + ".missing", "b.txt"));
         }
 
         [Fact]
@@ -73,6 +76,34 @@ namespace ElnoZa.Tests
             WelderixShareEvent e = Shared(SignedIn(), "a.txt", "b c.txt");
 
             Assert.Contains(e.ShareId, e.ShareUrl);
+        }
+
+        [Fact]
+        public void ShareComplete_SharesOnlyTheFilesUploadedSinceTheLastShare()
+        {
+            WelderixClient c = SignedIn();
+            Shared(c, "a.txt");
+
+            WelderixShareEvent e = Shared(c, "b.txt");
+            Assert.Equal("b.txt", Details(c, e.ShareId).Single().FileName);
+        }
+
+        [Fact]
+        public void ShareUploadAndComplete_FailWhileTheServiceIsDown_AndWhenItHasForgottenTheSession()
+        {
+            WelderixClient c = SignedIn();
+            Assert.True(c.ShareUpload("folder", file, "a.txt"));
+
+            standIn.Dispose();
+            bool uploadedWhileDown = c.ShareUpload("folder", file, "b.txt");
+            bool completedWhileDown = c.ShareComplete(new WelderixShareEvent());
+            standIn.Run();
+            Assert.False(uploadedWhileDown);
+            Assert.False(completedWhileDown);
+
+            Assert.False(c.ShareUpload("folder", file, "b.txt"));
+            Assert.False(c.ShareComplete(new WelderixShareEvent()));
+            Assert.Equal("403", c.GetErrorCode());
         }
 
         [Fact]

@@ -202,9 +202,9 @@ namespace ElnoZa
             }
             catch (WebException e)
             {
+                retVal = false;
                 if (e.Response is HttpWebResponse)
                 {
-                    retVal = false;
                     HttpStatusCode status = ((HttpWebResponse)e.Response).StatusCode;
 
                     if (status != HttpStatusCode.NotFound)
@@ -226,6 +226,10 @@ namespace ElnoZa
                 if (result.Equals("ok"))
                 {
                     uploadCorrelation.Add(xdoc.Root.Element("docinfo").Value);
+                }
+                else
+                {
+                    retVal = false;
                 }
             }
 
@@ -377,9 +381,9 @@ namespace ElnoZa
             }
             catch (WebException e)
             {
+                retVal = false;
                 if (e.Response is HttpWebResponse)
                 {
-                    retVal = false;
                     HttpStatusCode status = ((HttpWebResponse)e.Response).StatusCode;
 
                     if (status != HttpStatusCode.NotFound)
@@ -397,6 +401,15 @@ namespace ElnoZa
 
                 errorCode = xdoc.Root.Element("errcode").Value;
                 errorMessage = xdoc.Root.Element("errmsg").Value;
+
+                if (result.Equals("ok"))
+                {
+                    uploadCorrelation.Clear();
+                }
+                else
+                {
+                    retVal = false;
+                }
 
                 if (result.Equals("ok") && !sendToEmails)
                 {
