@@ -45,7 +45,7 @@ namespace ElnoZa
     
     public class ShareDetails
     {
-        // ShareDetail details
+        // share entry details
         public string FileName { get; set; }
 
         public string FileSize { get; set; }
@@ -85,7 +85,7 @@ namespace ElnoZa
         string welderixCorrelation = null;
         List<string> uploadCorrelation = new List<string>();
 
-        List<ShareDetails> ShareDetail = null;
+        List<ShareDetails> shareDetails = null;
 
         //**** External called functions ***************
         public WelderixClient()
@@ -108,13 +108,13 @@ namespace ElnoZa
             //gets hash for (id++hash(pw)++timestamp)
             id = id.ToLower();
             string timestamp = DateTime.Now.ToString("U");
-            string gids = null;
+            string authHash = null;
 
             using (MD5 md5Hash = MD5.Create())
             {
-                gids = GetMd5Hash(md5Hash, pw);
-                gids = id + "++" + gids + "++" + timestamp;
-                gids = GetMd5Hash(md5Hash, gids);
+                authHash = GetMd5Hash(md5Hash, pw);
+                authHash = id + "++" + authHash + "++" + timestamp;
+                authHash = GetMd5Hash(md5Hash, authHash);
             }
 
             //gets the ElnoZa response
@@ -124,7 +124,7 @@ namespace ElnoZa
                 using (WebClient myWebClient = new WebClient())
                 {
                     // Set headers.
-                    myWebClient.Headers.Add("x-welderix-auth", id + "," + gids);
+                    myWebClient.Headers.Add("x-welderix-auth", id + "," + authHash);
                     myWebClient.Headers.Add("x-welderix-date", timestamp);
                     myWebClient.Headers.Add("x-welderix-request", "AUTH");
 
@@ -259,7 +259,7 @@ namespace ElnoZa
             StringBuilder myStringBuilder = new StringBuilder();
 
             myStringBuilder.Append("<sharecomplete version=\"1.0.1\">");
-            // add ShareDetail comment, if any
+            // add share comment, if any
 
             if (welderixShare.Comment != null)
             {
@@ -268,7 +268,7 @@ namespace ElnoZa
                 myStringBuilder.Append("</comment>");
             }
 
-            // add ShareDetail PW, if any
+            // add share PW, if any
             if (welderixShare.SharePassword != null)
             {
                 myStringBuilder.Append("<pw>");
@@ -280,21 +280,21 @@ namespace ElnoZa
             if (!welderixShare.DownloadLimit.Equals("0"))
             {
             
-                bool digitFault = true;
+                bool isNumber = true;
                 try
                 {
                     Convert.ToInt32(welderixShare.DownloadLimit);
                 }
                 catch (OverflowException)
                 {
-                    digitFault = false;
+                    isNumber = false;
                 }
                 catch (FormatException)
                 {
-                    digitFault = false;
+                    isNumber = false;
                 }
 
-                if (digitFault)
+                if (isNumber)
                 {
                     myStringBuilder.Append("<downloadlimit>");
                     myStringBuilder.Append(welderixShare.DownloadLimit);
@@ -312,21 +312,21 @@ namespace ElnoZa
             if (!welderixShare.ExpireDays.Equals("0"))
             {
              
-                bool digitsError = true;
+                bool isNumber = true;
                 try
                 {
                     Convert.ToInt32(welderixShare.ExpireDays);
                 }
                 catch (OverflowException)
                 {
-                    digitsError = false;
+                    isNumber = false;
                 }
                 catch (FormatException)
                 {
-                    digitsError = false;
+                    isNumber = false;
                 }
 
-                if (digitsError)
+                if (isNumber)
                 {
                     myStringBuilder.Append("<expiredays>");
                     myStringBuilder.Append(welderixShare.ExpireDays);
@@ -343,9 +343,8 @@ namespace ElnoZa
             // add list of emails, if any
             if (welderixShare.GetEmails().Count > 0)
             {
-                List<string> emailAdr = welderixShare.GetEmails();
                 myStringBuilder.Append("<emaillist>");
-                foreach (string s in emailAdr)
+                foreach (string s in welderixShare.GetEmails())
                 {
                     myStringBuilder.Append("<email>");
                     myStringBuilder.Append(SecurityElement.Escape(s));
@@ -562,7 +561,7 @@ namespace ElnoZa
                                       Finished = (bool)data.Element("finished")
                                   };
 
-                    ShareDetail = sd.ToList();
+                    shareDetails = sd.ToList();
                     retVal = true;
                 }
             }
@@ -572,7 +571,7 @@ namespace ElnoZa
 
         public List<ShareDetails> GetShareDetails()
         {
-            return ShareDetail;
+            return shareDetails;
         }
 
         //***** Internal Calls ***************
