@@ -404,16 +404,15 @@ namespace ElnoZa
                 if (result.Equals("ok"))
                 {
                     uploadCorrelation.Clear();
+                    if (!sendToEmails)
+                    {
+                        welderixShare.ShareUrl = xdoc.Root.Element("url").Value;
+                        welderixShare.ShareId = xdoc.Root.Element("shareid").Value;
+                    }
                 }
                 else
                 {
                     retVal = false;
-                }
-
-                if (result.Equals("ok") && !sendToEmails)
-                {
-                    welderixShare.ShareUrl = xdoc.Root.Element("url").Value;
-                    welderixShare.ShareId = xdoc.Root.Element("shareid").Value;
                 }
                     
             }
